@@ -54,40 +54,34 @@ namespace RetroChatClient
         {
             TcpClient client = (TcpClient)obj;
             NetworkStream stream = client.GetStream();
-            byte[] buffer = new byte[1024];
+            IEnumerator<string> messages = ReadMessages(stream).GetEnumerator();
             string username = null;
 
             try
             {
-                int bytesRead = stream.Read(buffer, 0, buffer.Length);
-                username = Encoding.UTF8.GetString(buffer, 0, bytesRead).Trim();
+                username = messages.MoveNext() ? messages.Current.Trim() : "";
 
                 lock (lockObj)
                 {
                     if (!IsValidUsername(username) || connectedClients.ContainsKey(username))
                     {
-                        byte[] rejectMsg = Encoding.UTF8.GetBytes("USERNAME_TAKEN");
-                        stream.Write(rejectMsg, 0, rejectMsg.Length);
+                        WriteMessage(stream, "USERNAME_TAKEN");
                         client.Close();
                         username = null;
                         return;
                     }
 
                     connectedClients.Add(username, client);
-                    byte[] acceptMsg = Encoding.UTF8.GetBytes("OK");
-                    stream.Write(acceptMsg, 0, acceptMsg.Length);
+                    WriteMessage(stream, "OK");
                 }
 
                 Console.WriteLine($"{username} connected! ({connectedClients.Count} users online)");
                 BroadcastUserList();
                 BroadcastMessage("SERVER", username + " has entered the chat!", username);
 
-                while (true)
+                while (messages.MoveNext())
                 {
-                    bytesRead = stream.Read(buffer, 0, buffer.Length);
-                    if (bytesRead == 0) break;
-
-                    string message = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                    string message = messages.Current;
 
                     if (message.StartsWith("DM:"))
                     {
@@ -138,6 +132,35 @@ namespace RetroChatClient
             }
         }
 
+        // Each message on the stream ends with '\0', which no text box can produce:
+        // TCP may join messages written close together and split long ones.
+        internal static void WriteMessage(NetworkStream stream, string message)
+        {
+            byte[] buffer = Encoding.UTF8.GetBytes(message + "\0");
+            stream.Write(buffer, 0, buffer.Length);
+        }
+
+        // Yields each complete message once, keeping an unfinished tail for the next read.
+        internal static IEnumerable<string> ReadMessages(NetworkStream stream)
+        {
+            byte[] buffer = new byte[1024];
+            char[] chars = new char[1024];
+            Decoder decoder = Encoding.UTF8.GetDecoder();
+            string pending = "";
+            while (true)
+            {
+                int end;
+                while ((end = pending.IndexOf('\0')) < 0)
+                {
+                    int bytesRead = stream.Read(buffer, 0, buffer.Length);
+                    if (bytesRead == 0) yield break;
+                    pending += new string(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
+                }
+                yield return pending.Substring(0, end);
+                pending = pending.Substring(end + 1);
+            }
+        }
+
         private static bool IsValidUsername(string name)
         {
             return !string.IsNullOrEmpty(name)
@@ -148,7 +171,6 @@ namespace RetroChatClient
         private static void BroadcastMessage(string sender, string message, string excludeUser)
         {
             string fullMessage = "MSG:" + sender + ":" + message;
-            byte[] buffer = Encoding.UTF8.GetBytes(fullMessage);
 
             lock (lockObj)
             {
@@ -159,7 +181,7 @@ namespace RetroChatClient
                         try
                         {
                             NetworkStream stream = client.Value.GetStream();
-                            stream.Write(buffer, 0, buffer.Length);
+                            WriteMessage(stream, fullMessage);
                         }
                         catch
                         {
@@ -177,17 +199,15 @@ namespace RetroChatClient
                 if (connectedClients.ContainsKey(recipient))
                 {
                     string dmMessage = "DM:" + sender + ":" + message;
-                    byte[] buffer = Encoding.UTF8.GetBytes(dmMessage);
                     try
                     {
                         NetworkStream stream = connectedClients[recipient].GetStream();
-                        stream.Write(buffer, 0, buffer.Length);
+                        WriteMessage(stream, dmMessage);
                         if (connectedClients.ContainsKey(sender))
                         {
                             string senderConfirm = "DMSENT:" + recipient + ":" + message;
-                            byte[] confirmBuffer = Encoding.UTF8.GetBytes(senderConfirm);
                             NetworkStream senderStream = connectedClients[sender].GetStream();
-                            senderStream.Write(confirmBuffer, 0, confirmBuffer.Length);
+                            WriteMessage(senderStream, senderConfirm);
                         }
                         Console.WriteLine($"DM {sender} -> {recipient}: {message}");
                     }
@@ -201,14 +221,13 @@ namespace RetroChatClient
             lock (lockObj)
             {
                 string userList = "USERS:" + string.Join(",", connectedClients.Keys);
-                byte[] buffer = Encoding.UTF8.GetBytes(userList);
 
                 foreach (var client in connectedClients.ToList())
                 {
                     try
                     {
                         NetworkStream stream = client.Value.GetStream();
-                        stream.Write(buffer, 0, buffer.Length);
+                        WriteMessage(stream, userList);
                     }
                     catch
                     {
@@ -225,11 +244,10 @@ namespace RetroChatClient
                 if (connectedClients.ContainsKey(username))
                 {
                     string sysMessage = "SYSTEM:" + message;
-                    byte[] buffer = Encoding.UTF8.GetBytes(sysMessage);
                     try
                     {
                         NetworkStream stream = connectedClients[username].GetStream();
-                        stream.Write(buffer, 0, buffer.Length);
+                        WriteMessage(stream, sysMessage);
                     }
                     catch { }
                 }

@@ -194,13 +194,11 @@ namespace RetroChatClient
                 client = new TcpClient(serverIP, 8888);
                 stream = client.GetStream();
                 
-                byte[] buffer = Encoding.UTF8.GetBytes(username);
-                stream.Write(buffer, 0, buffer.Length);
+                ChatServer.WriteMessage(stream, username);
                 
                 // Wait for server response
-                byte[] responseBuffer = new byte[1024];
-                int bytesRead = stream.Read(responseBuffer, 0, responseBuffer.Length);
-                string response = Encoding.UTF8.GetString(responseBuffer, 0, bytesRead);
+                IEnumerator<string> messages = ChatServer.ReadMessages(stream).GetEnumerator();
+                string response = messages.MoveNext() ? messages.Current : "";
                 
                 if (response == "USERNAME_TAKEN")
                 {
@@ -212,7 +210,7 @@ namespace RetroChatClient
                 statusLabel.Text = "Connected as " + username;
                 statusLabel.ForeColor = Color.FromArgb(0, 120, 0);
 
-                receiveThread = new Thread(ReceiveMessages);
+                receiveThread = new Thread(() => ReceiveMessages(messages));
                 receiveThread.IsBackground = true;
                 receiveThread.Start();
             }
@@ -223,23 +221,16 @@ namespace RetroChatClient
             }
         }
 
-        private void ReceiveMessages()
+        private void ReceiveMessages(IEnumerator<string> messages)
         {
-            byte[] buffer = new byte[1024];
-            while (true)
+            try
             {
-                try
+                while (messages.MoveNext())
                 {
-                    int bytesRead = stream.Read(buffer, 0, buffer.Length);
-                    if (bytesRead == 0) break;
-                    string message = Encoding.UTF8.GetString(buffer, 0, bytesRead);
-                    ProcessMessage(message);
-                }
-                catch
-                {
-                    break;
+                    ProcessMessage(messages.Current);
                 }
             }
+            catch { }
         }
 
         private void ProcessMessage(string message)
@@ -360,8 +351,7 @@ namespace RetroChatClient
             if (!string.IsNullOrWhiteSpace(messageBox.Text))
             {
                 string msg = messageBox.Text;
-                byte[] buffer = Encoding.UTF8.GetBytes(msg);
-                stream.Write(buffer, 0, buffer.Length);
+                ChatServer.WriteMessage(stream, msg);
                 AddChatMessage(username, msg, false);
                 messageBox.Clear();
             }
@@ -394,8 +384,7 @@ namespace RetroChatClient
                         if (!string.IsNullOrWhiteSpace(msgBox.Text))
                         {
                             string dmMsg = "DM:" + recipient + ":" + msgBox.Text;
-                            byte[] buffer = Encoding.UTF8.GetBytes(dmMsg);
-                            stream.Write(buffer, 0, buffer.Length);
+                            ChatServer.WriteMessage(stream, dmMsg);
                             dmForm.Close();
                         }
                     };

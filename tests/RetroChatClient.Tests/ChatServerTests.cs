@@ -40,7 +40,7 @@ namespace RetroChatClient.Tests
 
         public void Send(string message)
         {
-            byte[] buffer = Encoding.UTF8.GetBytes(message);
+            byte[] buffer = Encoding.UTF8.GetBytes(message + "\0");
             stream.Write(buffer, 0, buffer.Length);
         }
 
@@ -76,6 +76,17 @@ namespace RetroChatClient.Tests
                 carol.WaitFor("SYSTEM:Message blocked: Message contains profanity");
                 carol.Send("hi");
                 Assert.DoesNotContain("shit", dave.WaitFor("MSG:carol:hi"));
+            }
+        }
+
+        [Fact]
+        public void MessagesWrittenTogetherAreHandledEachOnItsOwn()
+        {
+            using (RawClient frank = new RawClient("frank"))
+            using (RawClient erin = new RawClient("erin\0first"))
+            {
+                erin.Send("second\0third");
+                frank.WaitFor("MSG:erin:first\0MSG:erin:second\0MSG:erin:third\0");
             }
         }
     }

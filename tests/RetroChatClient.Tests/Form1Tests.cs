@@ -1,0 +1,63 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace RetroChatClient.Tests
+{
+    public class Form1Tests
+    {
+        // Form1 logged in through its own ConnectToServer, as its Load handler does after the dialogs.
+        private static Form1 LogIn(string name)
+        {
+            ChatServer.Start();
+            Form1 form = new Form1();
+            IntPtr handle = form.Handle;
+            typeof(Form1).GetField("username", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, name);
+            typeof(Form1).GetMethod("ConnectToServer", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { "127.0.0.1" });
+            return form;
+        }
+
+        private static void PumpUntil(Func<bool> done)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(watch.ElapsedMilliseconds < 5000, "timed out");
+                Application.DoEvents();
+            }
+        }
+
+        private static string[] Users(Form1 form)
+        {
+            return form.Controls.OfType<ListBox>().Single().Items.Cast<string>().ToArray();
+        }
+
+        private static string Chat(Form1 form)
+        {
+            return form.Controls.OfType<RichTextBox>().Single().Text;
+        }
+
+        [Fact]
+        public void ListAndChatFollowAnotherUsersVisit()
+        {
+            using (Form1 alice = LogIn("alice"))
+            {
+                PumpUntil(() => Users(alice).SequenceEqual(new[] { "alice" }));
+                using (RawClient bob = new RawClient("bob"))
+                {
+                    PumpUntil(() => Users(alice).SequenceEqual(new[] { "alice", "bob" }));
+                    bob.Send("hi alice");
+                    bob.Send("DM:alice:just you");
+                    PumpUntil(() => Chat(alice).Contains("[DM] bob: just you\n"));
+                }
+                PumpUntil(() => Users(alice).SequenceEqual(new[] { "alice" }));
+                PumpUntil(() => Chat(alice).Contains("SERVER: bob has left the chat.\n"));
+                Assert.Equal("SERVER: bob has entered the chat!\nbob: hi alice\n[DM] bob: just you\nSERVER: bob has left the chat.\n", Chat(alice));
+                alice.Close();
+            }
+        }
+    }
+}
