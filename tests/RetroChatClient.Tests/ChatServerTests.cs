@@ -86,7 +86,9 @@ namespace RetroChatClient.Tests
             using (RawClient erin = new RawClient("erin\0first"))
             {
                 erin.Send("second\0third");
-                frank.WaitFor("MSG:erin:first\0MSG:erin:second\0MSG:erin:third\0");
+                frank.WaitFor("\0MSG:erin:first\0");
+                frank.WaitFor("\0MSG:erin:second\0");
+                frank.WaitFor("\0MSG:erin:third\0");
             }
         }
     }

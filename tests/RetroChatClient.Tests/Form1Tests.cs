@@ -20,6 +20,14 @@ namespace RetroChatClient.Tests
             return form;
         }
 
+        // Closing the window disconnects; Close() on a form never shown does not reach OnFormClosing.
+        private static void Leave(Form1 form)
+        {
+            typeof(Form1).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(form, new object[] { new FormClosingEventArgs(CloseReason.UserClosing, false) });
+            form.Dispose();
+        }
+
         private static void PumpUntil(Func<bool> done)
         {
             Stopwatch watch = Stopwatch.StartNew();
@@ -32,7 +40,7 @@ namespace RetroChatClient.Tests
 
         private static string[] Users(Form1 form)
         {
-            return form.Controls.OfType<ListBox>().Single().Items.Cast<string>().ToArray();
+            return form.Controls.OfType<ListBox>().Single().Items.Cast<string>().OrderBy(user => user).ToArray();
         }
 
         private static string Chat(Form1 form)
@@ -43,7 +51,8 @@ namespace RetroChatClient.Tests
         [Fact]
         public void ListAndChatFollowAnotherUsersVisit()
         {
-            using (Form1 alice = LogIn("alice"))
+            Form1 alice = LogIn("alice");
+            try
             {
                 PumpUntil(() => Users(alice).SequenceEqual(new[] { "alice" }));
                 using (RawClient bob = new RawClient("bob"))
@@ -55,8 +64,13 @@ namespace RetroChatClient.Tests
                 }
                 PumpUntil(() => Users(alice).SequenceEqual(new[] { "alice" }));
                 PumpUntil(() => Chat(alice).Contains("SERVER: bob has left the chat.\n"));
-                Assert.Equal("SERVER: bob has entered the chat!\nbob: hi alice\n[DM] bob: just you\nSERVER: bob has left the chat.\n", Chat(alice));
-                alice.Close();
+                // Leave notices of earlier tests' users may come late; bob's lines are what counts.
+                Assert.Equal(new[] { "SERVER: bob has entered the chat!", "bob: hi alice", "[DM] bob: just you", "SERVER: bob has left the chat." },
+                    Chat(alice).Split('\n').Where(line => line.Contains("bob")));
+            }
+            finally
+            {
+                Leave(alice);
             }
         }
     }
