@@ -352,7 +352,6 @@ namespace RetroChatClient
             {
                 string msg = messageBox.Text;
                 ChatServer.WriteMessage(stream, msg);
-                AddChatMessage(username, msg, false);
                 messageBox.Clear();
             }
         }

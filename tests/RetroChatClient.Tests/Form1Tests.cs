@@ -73,5 +73,29 @@ namespace RetroChatClient.Tests
                 Leave(alice);
             }
         }
+
+        [Fact]
+        public void SenderSeesOwnMessageOnceAndBlockedOnlyAsSystemLine()
+        {
+            Form1 amy = LogIn("amy");
+            try
+            {
+                TextBox box = amy.Controls.OfType<TextBox>().Single();
+                Button send = amy.Controls.OfType<Button>().Single(b => b.Text == "Send");
+                // PerformClick needs a shown form; raise the button's Click as a click does.
+                MethodInfo onClick = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+                box.Text = "shit happens";
+                onClick.Invoke(send, new object[] { EventArgs.Empty });
+                box.Text = "hello all";
+                onClick.Invoke(send, new object[] { EventArgs.Empty });
+                PumpUntil(() => Chat(amy).Contains("amy: hello all\n"));
+                Assert.Equal(new[] { "[SYSTEM] Message blocked: Message contains profanity", "amy: hello all", "" },
+                    Chat(amy).Split('\n').Where(line => !line.StartsWith("SERVER: ")));
+            }
+            finally
+            {
+                Leave(amy);
+            }
+        }
     }
 }
