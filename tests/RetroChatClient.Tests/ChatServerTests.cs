@@ -19,23 +19,29 @@ namespace RetroChatClient.Tests
 
         public RawClient(string name)
         {
+            client = Connect();
+            stream = client.GetStream();
+            stream.ReadTimeout = 5000;
+            Send(name);
+            WaitFor("OK\0");
+        }
+
+        // Starts the server once and connects as soon as it listens.
+        public static TcpClient Connect()
+        {
             ChatServer.Start();
             Stopwatch watch = Stopwatch.StartNew();
             while (true)
             {
                 try
                 {
-                    client = new TcpClient("127.0.0.1", 8888);
-                    break;
+                    return new TcpClient("127.0.0.1", 8888);
                 }
                 catch (SocketException) when (watch.ElapsedMilliseconds < 5000)
                 {
                     Thread.Sleep(100);
                 }
             }
-            stream = client.GetStream();
-            stream.ReadTimeout = 5000;
-            Send(name);
         }
 
         public void Send(string message)
@@ -71,7 +77,6 @@ namespace RetroChatClient.Tests
             using (RawClient carol = new RawClient("carol"))
             using (RawClient dave = new RawClient("dave"))
             {
-                carol.WaitFor("dave");
                 carol.Send("shit");
                 carol.WaitFor("SYSTEM:Message blocked: Message contains profanity");
                 carol.Send("hi");

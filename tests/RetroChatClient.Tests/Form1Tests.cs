@@ -12,7 +12,7 @@ namespace RetroChatClient.Tests
         // Form1 logged in through its own ConnectToServer, as its Load handler does after the dialogs.
         private static Form1 LogIn(string name)
         {
-            ChatServer.Start();
+            RawClient.Connect().Close();
             Form1 form = new Form1();
             IntPtr handle = form.Handle;
             typeof(Form1).GetField("username", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, name);
