@@ -33,12 +33,12 @@ namespace RetroChatClient
             reason = null;
             if (string.IsNullOrWhiteSpace(message)) return false;
 
-            string[] words = message.Split(new[] { ' ', '.', ',', '!', '?', ';', ':', '\n', '\r' },
+            string[] words = message.Split(new[] { ' ', '.', ',', '?', ';', ':', '\n', '\r' },
                 StringSplitOptions.RemoveEmptyEntries);
 
             foreach (string word in words)
             {
-                string cleanWord = StripLeetSpeak(word);
+                string cleanWord = StripLeetSpeak(word.Trim('!'));
 
                 if (profanityList.Contains(cleanWord))
                 {
@@ -51,6 +51,13 @@ namespace RetroChatClient
                     reason = "Message contains profanity";
                     return true;
                 }
+            }
+
+            string cleanMessage = StripLeetSpeak(message);
+            if (profanityList.Any(bad => bad.Contains(' ') && cleanMessage.IndexOf(bad, StringComparison.OrdinalIgnoreCase) >= 0))
+            {
+                reason = "Message contains profanity";
+                return true;
             }
 
             MatchCollection urlMatches = urlRegex.Matches(message);
@@ -112,7 +119,7 @@ namespace RetroChatClient
             
             foreach (string bad in profanityList)
             {
-                if (alphaOnly.Contains(bad))
+                if (bad.Length > 3 && alphaOnly.Contains(bad))
                     return true;
                     
                 string withoutDigits = Regex.Replace(alphaOnly, @"\d", "");

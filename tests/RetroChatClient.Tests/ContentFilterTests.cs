@@ -19,6 +19,7 @@ namespace RetroChatClient.Tests
 
         [Theory]
         [InlineData("hello there, how are you today?")]
+        [InlineData("the class passed an empty temperature check")]
         [InlineData("")]
         public void LetsCleanAndEmptyMessagesThrough(string message)
         {
