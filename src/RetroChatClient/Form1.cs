@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
@@ -198,7 +199,7 @@ namespace RetroChatClient
                 
                 // Wait for server response
                 IEnumerator<string> messages = ChatServer.ReadMessages(stream).GetEnumerator();
-                string response = messages.MoveNext() ? messages.Current : "";
+                string response = messages.MoveNext() ? messages.Current : throw new IOException("The server closed the connection.");
                 
                 if (response == "USERNAME_TAKEN")
                 {
@@ -229,6 +230,11 @@ namespace RetroChatClient
                 {
                     ProcessMessage(messages.Current);
                 }
+            }
+            catch { }
+            try
+            {
+                this.Invoke(new MethodInvoker(() => statusLabel.Text = "Not connected"));
             }
             catch { }
         }
@@ -351,8 +357,15 @@ namespace RetroChatClient
             if (!string.IsNullOrWhiteSpace(messageBox.Text))
             {
                 string msg = messageBox.Text;
-                ChatServer.WriteMessage(stream, msg);
-                messageBox.Clear();
+                try
+                {
+                    ChatServer.WriteMessage(stream, msg);
+                    messageBox.Clear();
+                }
+                catch (IOException)
+                {
+                    statusLabel.Text = "Not connected";
+                }
             }
         }
 
@@ -383,8 +396,15 @@ namespace RetroChatClient
                         if (!string.IsNullOrWhiteSpace(msgBox.Text))
                         {
                             string dmMsg = "DM:" + recipient + ":" + msgBox.Text;
-                            ChatServer.WriteMessage(stream, dmMsg);
-                            dmForm.Close();
+                            try
+                            {
+                                ChatServer.WriteMessage(stream, dmMsg);
+                                dmForm.Close();
+                            }
+                            catch (IOException)
+                            {
+                                statusLabel.Text = "Not connected";
+                            }
                         }
                     };
                     dmForm.Controls.Add(msgLabel);
@@ -401,7 +421,7 @@ namespace RetroChatClient
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            if (client != null && client.Connected)
+            if (client != null)
             {
                 client.Close();
             }

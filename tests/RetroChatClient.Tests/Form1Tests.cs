@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -95,6 +97,35 @@ namespace RetroChatClient.Tests
             finally
             {
                 Leave(amy);
+            }
+        }
+
+        [Fact]
+        public void SendAfterServerDroppedUserKeepsTextAndSaysNotConnected()
+        {
+            Form1 ann = LogIn("ann");
+            try
+            {
+                TextBox box = ann.Controls.OfType<TextBox>().Single();
+                Button send = ann.Controls.OfType<Button>().Single(b => b.Text == "Send");
+                MethodInfo onClick = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+                // The server drops ann, as when the hosting copy is closed.
+                lock (typeof(ChatServer).GetField("lockObj", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
+                {
+                    ((Dictionary<string, TcpClient>)typeof(ChatServer).GetField("connectedClients", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))["ann"].Close();
+                }
+                // A write may still go out before the connection is seen to be gone.
+                PumpUntil(() =>
+                {
+                    box.Text = "anyone there?";
+                    onClick.Invoke(send, new object[] { EventArgs.Empty });
+                    return box.Text == "anyone there?";
+                });
+                Assert.Contains(ann.Controls.OfType<Label>(), label => label.Text == "Not connected");
+            }
+            finally
+            {
+                Leave(ann);
             }
         }
     }
