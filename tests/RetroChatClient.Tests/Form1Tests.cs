@@ -50,6 +50,17 @@ namespace RetroChatClient.Tests
             return form.Controls.OfType<RichTextBox>().Single().Text;
         }
 
+        // Types into the message box and presses Send; returns what the box then holds.
+        private static string TypeAndSend(Form1 form, string text)
+        {
+            TextBox box = form.Controls.OfType<TextBox>().Single();
+            box.Text = text;
+            // PerformClick needs a shown form; raise the button's Click as a click does.
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(form.Controls.OfType<Button>().Single(b => b.Text == "Send"), new object[] { EventArgs.Empty });
+            return box.Text;
+        }
+
         [Fact]
         public void ListAndChatFollowAnotherUsersVisit()
         {
@@ -82,14 +93,8 @@ namespace RetroChatClient.Tests
             Form1 amy = LogIn("amy");
             try
             {
-                TextBox box = amy.Controls.OfType<TextBox>().Single();
-                Button send = amy.Controls.OfType<Button>().Single(b => b.Text == "Send");
-                // PerformClick needs a shown form; raise the button's Click as a click does.
-                MethodInfo onClick = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
-                box.Text = "shit happens";
-                onClick.Invoke(send, new object[] { EventArgs.Empty });
-                box.Text = "hello all";
-                onClick.Invoke(send, new object[] { EventArgs.Empty });
+                TypeAndSend(amy, "shit happens");
+                TypeAndSend(amy, "hello all");
                 PumpUntil(() => Chat(amy).Contains("amy: hello all\n"));
                 Assert.Equal(new[] { "[SYSTEM] Message blocked: Message contains profanity", "amy: hello all", "" },
                     Chat(amy).Split('\n').Where(line => !line.StartsWith("SERVER: ")));
@@ -106,21 +111,13 @@ namespace RetroChatClient.Tests
             Form1 ann = LogIn("ann");
             try
             {
-                TextBox box = ann.Controls.OfType<TextBox>().Single();
-                Button send = ann.Controls.OfType<Button>().Single(b => b.Text == "Send");
-                MethodInfo onClick = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
                 // The server drops ann, as when the hosting copy is closed.
                 lock (typeof(ChatServer).GetField("lockObj", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
                 {
                     ((Dictionary<string, TcpClient>)typeof(ChatServer).GetField("connectedClients", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))["ann"].Close();
                 }
                 // A write may still go out before the connection is seen to be gone.
-                PumpUntil(() =>
-                {
-                    box.Text = "anyone there?";
-                    onClick.Invoke(send, new object[] { EventArgs.Empty });
-                    return box.Text == "anyone there?";
-                });
+                PumpUntil(() => TypeAndSend(ann, "anyone there?") == "anyone there?");
                 Assert.Contains(ann.Controls.OfType<Label>(), label => label.Text == "Not connected");
             }
             finally
