@@ -356,10 +356,9 @@ namespace RetroChatClient
         {
             if (!string.IsNullOrWhiteSpace(messageBox.Text))
             {
-                string msg = messageBox.Text;
                 try
                 {
-                    ChatServer.WriteMessage(stream, msg);
+                    ChatServer.WriteMessage(stream, messageBox.Text);
                     messageBox.Clear();
                 }
                 catch (IOException)
